@@ -3,6 +3,9 @@
 namespace LectorQRCyvotor {
 	
 	
+	/// <summary>
+	/// Clase de utilidad para acceder a recursos.
+	/// </summary>
 	public partial class Resource {
 		
 		public partial class Attribute {
@@ -33,6 +36,53 @@ namespace LectorQRCyvotor {
 			private Boolean() {
 			}
 		}
+
+		public partial class Color
+		{
+			static Color()
+			{
+				global::Android.Runtime.ResourceIdManager.UpdateIdValues();
+			}
+
+			private Color()
+			{
+			}
+		}
+
+		
+		public partial class Style {
+			
+			static Style() {
+				global::Android.Runtime.ResourceIdManager.UpdateIdValues();
+			}
+			
+			private Style() {
+			}
+		}
+
+
+		public partial class Styleable {
+			
+			private Styleable() {
+			}
+		}
+		
+		public partial class Xml {
+			
+			// aapt resource value: 0x7f140000
+			public const int image_share_filepaths = 2132017152;
+			
+			// aapt resource value: 0x7f140001
+			public const int microsoft_maui_essentials_fileprovider_file_paths = 2132017153;
+			
+			static Xml() {
+				global::Android.Runtime.ResourceIdManager.UpdateIdValues();
+			}
+			
+			private Xml() {
+			}
+		}
 	}
+
 }
 #pragma warning restore 1591

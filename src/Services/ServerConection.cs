@@ -12,8 +12,6 @@ using Microsoft.Extensions.DependencyInjection;
 using CommunityToolkit.Mvvm.Input;
 using LectorQRCyvotor.Views;
 using LectorQRCyvotor.Models;
-using CommunityToolkit.Maui.Alerts;
-using CommunityToolkit.Maui.Core;
 using ZXing;
 using System.IO;
 

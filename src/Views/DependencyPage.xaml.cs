@@ -1,4 +1,3 @@
-using CommunityToolkit.Maui.Views;
 using Camera.MAUI;
 using System.Text.RegularExpressions;
 using LectorQRCyvotor.ViewModels;

@@ -1,4 +1,3 @@
-using CommunityToolkit.Maui.Views;
 using Microsoft.Data.SqlClient;
 using System.Text.RegularExpressions;
 using Camera.MAUI;
