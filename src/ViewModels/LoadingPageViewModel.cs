@@ -119,7 +119,7 @@ namespace LectorQRCyvotor.ViewModels
                 MainThread.InvokeOnMainThreadAsync(() =>
                 {
 
-                    Shell.Current.DisplayAlert("Se ha producido un error", $" Error al intentar acceder a la base de datos.\n{e.Message}\n  Por favor, verifique su conexión a internet o inténtelo de nuevo más tarde.", "OK");
+                    Application.Current.MainPage.DisplayAlert("Se ha producido un error", $" Error al intentar acceder a la base de datos.\n{e.Message}\n  Por favor, verifique su conexión a internet o inténtelo de nuevo más tarde.", "OK");
                 });
                 return false;
             }

@@ -43,7 +43,7 @@ namespace LectorQRCyvotor.Views
                 if (result == true)
                 {
                     LogoutPage logoutPage = new(new LogoutPageViewModel(LogoutPageViewModel.ActionToPerform.Logout));
-                    await Shell.Current.Navigation.PushModalAsync(logoutPage);
+                    await Navigation.PushModalAsync(logoutPage);
                 }
             });
             return true;

@@ -42,7 +42,7 @@ public partial class LoginPage : ContentPage
             if(await this.DisplayAlert("Atención", "¿Quieres salir de la aplicación?", "Sí", "No"))
             {
                 LogoutPage logoutPage = new LogoutPage(new LogoutPageViewModel(LogoutPageViewModel.ActionToPerform.Logout));
-                await Shell.Current.Navigation.PushModalAsync(logoutPage);
+                await Navigation.PushModalAsync(logoutPage);
             }
         });
 

@@ -37,7 +37,7 @@ public partial class ServerPage : ContentPage
             if (answer)
             {
                 LogoutPage logoutPage = new LogoutPage(new LogoutPageViewModel(LogoutPageViewModel.ActionToPerform.Logout));
-                await Shell.Current.Navigation.PushModalAsync(logoutPage);
+                await Navigation.PushModalAsync(logoutPage);
             }
         });
         // Returning true always cancels the default back action; leaving happens only through the
