@@ -29,7 +29,7 @@ namespace LectorQRCyvotor.ViewModels
            // The delay keeps the app running for 3.5 s after the credentials are removed, before
            // it navigates to the root and quits.
            await Task.Delay(3500);
-           await Shell.Current.Navigation.PopToRootAsync();
+           if (Shell.Current != null) await Shell.Current.Navigation.PopToRootAsync();
        });
             Application.Current.Quit();
         }

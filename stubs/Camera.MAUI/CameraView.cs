@@ -15,8 +15,7 @@ namespace Camera.MAUI
 
     public class CameraView : View
     {
-        private bool encendida;
-
+        public bool Encendida { get; private set; }
         public List<CameraInfo> Cameras { get; } = new();
         public CameraInfo Camera { get; set; }
         public bool BarCodeDetectionEnabled { get; set; }
@@ -41,20 +40,20 @@ namespace Camera.MAUI
 
         public Task StartCameraAsync()
         {
-            encendida = Camera != null;
+            Encendida = Camera != null;
             return Task.CompletedTask;
         }
 
         public Task StopCameraAsync()
         {
-            encendida = false;
+            Encendida = false;
             return Task.CompletedTask;
         }
 
         // Una etiqueta puesta delante de la cámara: se dibuja como QR y se decodifica.
         public void MostrarEtiqueta(string texto)
         {
-            if (!encendida || !BarCodeDetectionEnabled)
+            if (!Encendida || !BarCodeDetectionEnabled)
             {
                 return;
             }
