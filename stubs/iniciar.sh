@@ -5,7 +5,7 @@
 set -e
 raiz=$(cd "$(dirname "$0")/.." && pwd)
 datos=$(mkdir -p "${1:-$raiz/datos}" && cd "${1:-$raiz/datos}" && pwd)
-dotnet build "$raiz/LectorQRCyvotor.sln" -nologo -v q >&2
+dotnet build "$raiz/LectorQRCyvotor.sln" -nologo -v q -clp:ErrorsOnly >&2
 bin=net10.0
 sql="$datos/sqlserver"
 [ -f "$sql/login.txt" ] || dotnet "$raiz/stubs/SqlServer/bin/Debug/$bin/SqlServer.dll" init "$sql" Demo >&2
