@@ -241,6 +241,9 @@ namespace LectorQRCyvotor.Tests
             telefono.Enviar("camara 101-002-001-0001");
             telefono.Esperar("Bien no pertenece");
             telefono.Enviar("esperar 2500");
+            telefono.Enviar("camara 101-002-001-0001");
+            telefono.Esperar("Esa etiqueta ya fue");
+            telefono.Enviar("esperar 2500");
             telefono.Enviar("camara 999-999-999-9999");
             telefono.Esperar("No hay datos para");
             telefono.Enviar("esperar 2500");
