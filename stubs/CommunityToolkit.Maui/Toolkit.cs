@@ -1,5 +1,5 @@
 // Reemplazo del CommunityToolkit.Maui (no se sirve): EventToCommandBehavior de verdad y
-// MediaElement como stand-in del reproductor del teléfono (no suena, sólo guarda su estado).
+// MediaElement como stand-in del reproductor del teléfono (no suena).
 using System.Reflection;
 using System.Windows.Input;
 
@@ -63,9 +63,7 @@ namespace CommunityToolkit.Maui.Views
     {
         public string Source { get; set; }
         public double Volume { get; set; } = 1;
-        public bool EstaReproduciendo { get; private set; }
-
-        public void Play() => EstaReproduciendo = true;
-        public void Stop() => EstaReproduciendo = false;
+        public void Play() { }
+        public void Stop() { }
     }
 }

@@ -47,17 +47,7 @@ static class Ordenes
         for (var t = pagina.GetType(); t != null && t != typeof(ContentPage); t = t.BaseType)
             foreach (var campo in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 if (campo.GetValue(pagina) is Element e) nombres.TryAdd(e, campo.Name);
-        var lista = new List<(Element, string)>();
-        void Recorrer(Element e)
-        {
-            if (e is VisualElement v && !v.IsVisible) return;
-            lista.Add((e, nombres.TryGetValue(e, out var n) ? n : e.StyleId));
-            if (e is not ItemsView)
-                foreach (var hijo in ((IVisualTreeElement)e).GetVisualChildren())
-                    if (hijo is Element h) Recorrer(h);
-        }
-        if (pagina != null) Recorrer(pagina);
-        return lista;
+        return pagina == null ? new() : Todos(pagina).Select(e => (e, nombres.TryGetValue(e, out var n) ? n : e.StyleId)).ToList();
     }
 
     static string Limpio(string texto) =>
@@ -134,10 +124,12 @@ static class Ordenes
         }
     }
 
+    // Los elementos visibles bajo e; los ítems de una lista los da Items.
     static IEnumerable<Element> Todos(Element e)
     {
         if (e is VisualElement v && !v.IsVisible) yield break;
         yield return e;
+        if (e is ItemsView) yield break;
         foreach (var hijo in ((IVisualTreeElement)e).GetVisualChildren())
             if (hijo is Element h)
                 foreach (var x in Todos(h)) yield return x;
