@@ -26,7 +26,7 @@ namespace LectorQRCyvotor.Services
                 string departamento = partes[2].Trim();
                 string seccion = partes[3].Trim();
 
-                await MainThread.InvokeOnMainThreadAsync(() =>
+                await MainThread.InvokeOnMainThreadAsync(async () =>
                 {
                     try
                     {
@@ -37,7 +37,7 @@ namespace LectorQRCyvotor.Services
                         // Asignar el área en BaseViewModel
                         baseViewModel.Area = (area);
 
-                        SecureStorage.Default.SetAsync("Area", area);
+                        await SecureStorage.Default.SetAsync("Area", area);
                     }
                     catch (Exception)
                     {
@@ -52,10 +52,10 @@ namespace LectorQRCyvotor.Services
 
                     try
                     {
-                        connection.Open();
+                        await connection.OpenAsync();
 
                         // Obtén el valor máximo del campo Num_Toma_Inventario
-                        object maxNumTomaInventarioObj = new SqlCommand("SELECT MAX(Num_Toma_Inventario) FROM Enc_Toma_Inventario", connection).ExecuteScalar();
+                        object maxNumTomaInventarioObj = await new SqlCommand("SELECT MAX(Num_Toma_Inventario) FROM Enc_Toma_Inventario", connection).ExecuteScalarAsync();
                         int maxNumTomaInventario = maxNumTomaInventarioObj == DBNull.Value ? 0 : Convert.ToInt32(maxNumTomaInventarioObj);
 
                         // Incrementa el valor en 1
@@ -69,11 +69,11 @@ namespace LectorQRCyvotor.Services
                         command.Parameters.AddWithValue("@valor3", departamento);
                         command.Parameters.AddWithValue("@valor4", seccion);
 
-                        SqlDataReader reader = command.ExecuteReader();
+                        SqlDataReader reader = await command.ExecuteReaderAsync();
 
-                        await MainThread.InvokeOnMainThreadAsync(() =>
+                        await MainThread.InvokeOnMainThreadAsync(async () =>
                         {
-                            while (reader.Read())
+                            while (await reader.ReadAsync())
                             {
                                 string codBien = reader.GetString(0);
                                 string numBien = reader.GetString(1);

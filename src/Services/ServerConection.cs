@@ -48,7 +48,7 @@ namespace LectorQRCyvotor.Services
 
                                 await MainThread.InvokeOnMainThreadAsync(async () =>
                                 {
-                                    logo = (byte[])reader["Logo"];
+                                    logo = reader["Logo"] as byte[] ?? Array.Empty<byte>();
                                     cliente = reader["Municipalidad"].ToString();
 
                                     // Guardar el logo en un directorio específico dentro de la carpeta de datos de la aplicación
@@ -69,11 +69,10 @@ namespace LectorQRCyvotor.Services
                                     await SecureStorage.Default.SetAsync("Area", area);
 
                                 });
+                                result = true;
                             }
                         }
                     }
-
-                    result = true;
                     }
                 }
                 catch (SqlException e)

@@ -66,8 +66,15 @@ namespace LectorQRCyvotor.ViewModels
 			try
 			{
 				// The database name is built from the stored client name, so each client reads its
-				// own Administracion_ database.
-				string serverConnectionString = $"Server={_serverIP};Database=Administracion_{_client}.NET;User Id={_dbUser};Password={_dbPassword};Encrypt=True";
+				// own Administracion_ database. Each value is escaped by the builder.
+				string serverConnectionString = new SqlConnectionStringBuilder
+				{
+					DataSource = _serverIP,
+					InitialCatalog = $"Administracion_{_client}.NET",
+					UserID = _dbUser,
+					Password = _dbPassword,
+					Encrypt = true
+				}.ConnectionString;
 
 				// Consulta SQL con transformación de valores en AreaNombre
 				string userDataString = @"

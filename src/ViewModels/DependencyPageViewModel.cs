@@ -316,10 +316,10 @@ namespace LectorQRCyvotor.ViewModels
                         }
                         catch (SqlException sqlEx)
                         {
-                            await Shell.Current.DisplayAlert("Se ha producido un error", " Error al intentar acceder a la base de datos.\n" + sqlEx.Message + "\n Por favor, verifique su conexión a internet o inténtelo de nuevo más tarde.", "OK");
-                            // The alert is awaited before the rollback, so the transaction stays
-                            // open while the dialog is on screen.
+                            // The rollback comes before the alert, so the transaction and its
+                            // locks are not held while the dialog is on screen.
                             transaction.Rollback();
+                            await Shell.Current.DisplayAlert("Se ha producido un error", " Error al intentar acceder a la base de datos.\n" + sqlEx.Message + "\n Por favor, verifique su conexión a internet o inténtelo de nuevo más tarde.", "OK");
 
                             return false;
                         }

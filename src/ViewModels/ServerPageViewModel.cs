@@ -1,6 +1,7 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using LectorQRCyvotor.Models;
 using LectorQRCyvotor.Services;
+using Microsoft.Data.SqlClient;
 
 namespace LectorQRCyvotor.ViewModels
 {
@@ -21,10 +22,17 @@ namespace LectorQRCyvotor.ViewModels
         {
             await MainThread.InvokeOnMainThreadAsync(() =>
             {
-                // Modificar la cadena de conexión
-                string modifiedConnectionString = $"Server={ServerModel.ServerIP};Database=" +
-                    $"Sist_Inventario_{ServerModel.ClientName}.NET;User Id={ServerModel.SqlUser};" +
-                    $"Password={ServerModel.SqlPassword};Encrypt=False;TrustServerCertificate=True";
+                // Modificar la cadena de conexión: cada valor va escapado y la conexión cifrada,
+                // con el certificado del servidor verificado
+                string modifiedConnectionString = new SqlConnectionStringBuilder
+                {
+                    DataSource = ServerModel.ServerIP,
+                    InitialCatalog = $"Sist_Inventario_{ServerModel.ClientName}.NET",
+                    UserID = ServerModel.SqlUser,
+                    Password = ServerModel.SqlPassword,
+                    Encrypt = true,
+                    TrustServerCertificate = false
+                }.ConnectionString;
 
 
                 _serverDataString = modifiedConnectionString;

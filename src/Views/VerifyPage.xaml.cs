@@ -59,8 +59,8 @@ public partial class VerifyPage : ContentPage
             Shutter.Stop();
         });
         viewModel.IsLoading = false;
-        // The logo, the stored area and the view model's data load off the UI thread; area stays
-        // null until this finishes, so a very early manual entry would query with a null area.
+        // The logo, the stored area and the view model's data load off the UI thread; a manual
+        // entry tapped before area is set reads it itself.
         Task.Run(async () =>
         {
             await viewModel.CargarLogoCliente();
@@ -293,7 +293,9 @@ public partial class VerifyPage : ContentPage
         });
         // The pickers cascade in order: direcciones for the area, then departamentos for the
         // chosen dirección, then secciones for the chosen departamento. Each later picker's frame
-        // stays hidden until the one before has a selection.
+        // stays hidden until the one before has a selection. The area is read here too, since the
+        // load started in OnAppearing may not have set it yet.
+        area = await SecureStorage.GetAsync("Area");
         await viewModel.SelectDireccionAsync(area);
 
         VolverButton.IsEnabled = true;
@@ -313,6 +315,9 @@ public partial class VerifyPage : ContentPage
                 await MainThread.InvokeOnMainThreadAsync(async () =>
                 {
                     viewModel.IsLoading = true;
+                    // A new dirección voids the departamento and sección chosen before it.
+                    ComenzarButton.IsEnabled = false;
+                    SeccionesFrame.IsVisible = false;
                     // The departamentos query needs the dirección stored in the line above, so
                     // direccion has to be set before this call.
                     await viewModel.SelectDepartamentoAsync(area, direccion);
@@ -335,6 +340,7 @@ public partial class VerifyPage : ContentPage
                 await MainThread.InvokeOnMainThreadAsync(async () =>
                 {
                     viewModel.IsLoading = true;
+                    ComenzarButton.IsEnabled = false;
                     await viewModel.SelectSeccionAsync(area, direccion, departamento);
                 });
                 SeccionesFrame.IsVisible = true;
@@ -350,8 +356,9 @@ public partial class VerifyPage : ContentPage
             {
                 var selectedSeccion = selectedSeccionModel.SeccionNombre;
                 seccion = selectedSeccion;
-                // COMENZAR is enabled only once all three pickers have a value, so the search
-                // string never carries a missing field from this path.
+                // COMENZAR is enabled only once all three pickers have a value, and a new
+                // dirección or departamento disables it again, so the search string never carries
+                // a missing or earlier field from this path.
                 ComenzarButton.IsEnabled = true;
             }
 

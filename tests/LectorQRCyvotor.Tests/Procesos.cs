@@ -89,7 +89,8 @@ namespace LectorQRCyvotor.Tests
         }
     }
 
-    // La app en stubs/Host, manejada como una persona: un comando por línea.
+    // La app en stubs/Host, manejada como una persona: un comando por línea. Sin confiaEnServidor
+    // el teléfono no conoce el certificado del stand-in de SQL Server.
     public sealed class Telefono : IDisposable
     {
         public string Carpeta { get; }
@@ -97,10 +98,10 @@ namespace LectorQRCyvotor.Tests
         readonly Process proceso;
         readonly BlockingCollection<string> lineas = new();
 
-        public Telefono(Servidor servidor, string carpeta = null)
+        public Telefono(Servidor servidor, string carpeta = null, bool confiaEnServidor = true)
         {
             Carpeta = carpeta ?? Rutas.CarpetaNueva();
-            proceso = Rutas.Iniciar("Host", $"\"{Carpeta}\"", servidor.Certificados);
+            proceso = Rutas.Iniciar("Host", $"\"{Carpeta}\"", confiaEnServidor ? servidor.Certificados : null);
             new Thread(() =>
             {
                 string linea;

@@ -95,6 +95,12 @@ namespace LectorQRCyvotor.Tests
             telefono.Esperar("I. Municipalidad de Ejemplo");
             Assert.Contains("[Página] LoginPage", telefono.Enviar("pantalla"));
             Assert.True(File.Exists(Path.Combine(telefono.Carpeta, "ClientLogo")));
+
+            // La conexión va cifrada y con el certificado verificado: sin confiar en él no se conecta.
+            using var desconfiado = new Telefono(servidor, confiaEnServidor: false);
+            ConfigurarServidor(desconfiado, servidor);
+            desconfiado.EsperarAlerta("Error al intentar acceder a la base de datos");
+            Assert.Contains("[Página] ServerPage", desconfiado.Enviar("pantalla"));
         }
 
         [Fact]
@@ -217,8 +223,16 @@ namespace LectorQRCyvotor.Tests
             telefono.Enviar("elegir DepartamentosPicker Finanzas");
             Assert.Contains("[Contabilidad | Tesorería]", telefono.Esperar("Picker SeccionesPicker"));
             telefono.Enviar("elegir SeccionesPicker Tesorería");
+            // Otra dirección anula el departamento y la sección elegidos antes.
+            telefono.Enviar("elegir DireccionesPicker Obras");
+            var cambio = telefono.Esperar("[Mantención]");
+            Assert.Contains("COMENZAR [inactivo]", cambio);
+            Assert.DoesNotContain("Tesorería", cambio);
+            telefono.Enviar("elegir DepartamentosPicker Mantención");
+            telefono.Esperar("[Taller]");
+            telefono.Enviar("elegir SeccionesPicker Taller");
             telefono.Enviar("tocar COMENZAR");
-            Assert.Contains("Ítem: [ ] 101-002-001-0001 Caja fuerte", telefono.Esperar("[Página] DependencyPage"));
+            Assert.Contains("Ítem: [ ] 201-001-001-0001 Taladro percutor", telefono.Esperar("[Página] DependencyPage"));
         }
 
         [Fact]
