@@ -141,7 +141,7 @@ namespace LectorQRCyvotor
             viewModel.IsLoading = true;
 
 
-            if (MyRegex().IsMatch(barcodeValue)) // Chequear el código leído
+            if (EtiquetaInventarioRegex().IsMatch(barcodeValue)) // Chequear el código leído
             {
                 // The server data string is read from secure storage on every scan, so a change to
                 // it takes effect at the next lookup.
@@ -228,6 +228,6 @@ namespace LectorQRCyvotor
         /// server call.
         /// </summary>
         [System.Text.RegularExpressions.GeneratedRegex("^\\d{3}-\\d{3}-\\d{3}-\\d{4}$")]
-        private static partial System.Text.RegularExpressions.Regex MyRegex();
+        private static partial System.Text.RegularExpressions.Regex EtiquetaInventarioRegex();
     }
 }

@@ -105,7 +105,7 @@ public partial class DependencyPage : ContentPage
     /// Anything else gets the invalid-label alert and is never looked up.
     /// </summary>
     [GeneratedRegex(@"^\d{3}-\d{3}-\d{3}-\d{4}$")]
-    private static partial Regex MyRegex();
+    private static partial Regex EtiquetaInventarioRegex();
 
     public async void BarcodeReader_BarcodeDetected(object sender, Camera.MAUI.ZXingHelper.BarcodeEventArgs args)
     {
@@ -130,7 +130,7 @@ public partial class DependencyPage : ContentPage
 
             viewModel.LectorResult = codigoEscaneado;
 
-            if (MyRegex().IsMatch(codigoEscaneado))
+            if (EtiquetaInventarioRegex().IsMatch(codigoEscaneado))
             {
                 await MainThread.InvokeOnMainThreadAsync(async () =>
                 {

@@ -197,7 +197,7 @@ public partial class VerifyPage : ContentPage
         viewModel.IsLoading = true;
 
         // Asi ver si la expresion coincide con la ubicacion [area],[direccion],[departamento],[seccion] ">= 1 letra y \n ","
-        if (MyRegex().IsMatch(barcodeValue))
+        if (EtiquetaDependenciaRegex().IsMatch(barcodeValue))
         {
             // Ahora puedo consultar a la db la dependencia
             bienes =
@@ -488,5 +488,5 @@ public partial class VerifyPage : ContentPage
     /// value with ñ do not.
     /// </summary>
     [GeneratedRegex("^[A-Za-záéíóúÁÉÍÓÚ ]+,[A-Za-záéíóúÁÉÍÓÚ0-9 ]+,[A-Za-záéíóúÁÉÍÓÚ0-9 ]+,[A-Za-záéíóúÁÉÍÓÚ0-9 ]+$")]
-    private static partial Regex MyRegex();
+    private static partial Regex EtiquetaDependenciaRegex();
 }
