@@ -151,8 +151,8 @@ namespace LectorQRCyvotor.ViewModels
             // answer.
             await MainThread.InvokeOnMainThreadAsync(async () => 
             {
-                var anwser = await Shell.Current.DisplayAlert("ATENCIÓN", "Esta acción implica la eliminación de datos de conexión, lo que puede requerir la asistencia de servicio técnico. \nPor favor, confirme que desea continuar.", "Continuar", "Cancelar");
-                if(anwser)
+                var answer = await Shell.Current.DisplayAlert("ATENCIÓN", "Esta acción implica la eliminación de datos de conexión, lo que puede requerir la asistencia de servicio técnico. \nPor favor, confirme que desea continuar.", "Continuar", "Cancelar");
+                if(answer)
                 {
                     var page = new LogoutPage(new LogoutPageViewModel(LogoutPageViewModel.ActionToPerform.ChangeServer));
                     await Shell.Current.Navigation.PushModalAsync(page);

@@ -148,9 +148,9 @@ public partial class DependencyPage : ContentPage
 
                     // Codes are compared by exact string on CodigoFormatted, so the label text
                     // must match the stored formatted code character for character.
-                    var codigoEscanedo = viewModel.Bienes.FirstOrDefault(b => b.CodigoFormatted == codigoEscaneado);
+                    var bienEscaneado = viewModel.Bienes.FirstOrDefault(b => b.CodigoFormatted == codigoEscaneado);
 
-                    if (codigoEscanedo != null)
+                    if (bienEscaneado != null)
                     {
                         if (viewModel.Bienes.Any(bm => bm.CodigoFormatted == codigoEscaneado))
                         {
@@ -158,7 +158,7 @@ public partial class DependencyPage : ContentPage
                             // IsScanned is never set back to false here.
                             if (!viewModel.Bienes.First(bm => bm.CodigoFormatted == codigoEscaneado).IsScanned)
                             {
-                                codigoEscanedo.IsScanned = true;
+                                bienEscaneado.IsScanned = true;
                                 await Task.Delay(2000);
                                 viewModel.LectorResult = "";
                             }

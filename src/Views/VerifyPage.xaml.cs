@@ -308,10 +308,9 @@ public partial class VerifyPage : ContentPage
         // that change from starting a query.
         if (DireccionesPicker.SelectedIndex >= 0)
         {
-            if (DireccionesPicker.SelectedItem is PickersModel selectedDepartamentoModel)
+            if (DireccionesPicker.SelectedItem is PickersModel selectedDireccionModel)
             {
-                var selectedDepartamento = selectedDepartamentoModel.DireccionNombre;
-                direccion = selectedDepartamento;
+                direccion = selectedDireccionModel.DireccionNombre;
                 await MainThread.InvokeOnMainThreadAsync(async () =>
                 {
                     viewModel.IsLoading = true;
@@ -332,10 +331,9 @@ public partial class VerifyPage : ContentPage
     {
         if (DepartamentosPicker.SelectedIndex >= 0)
         {
-            if (DepartamentosPicker.SelectedItem is PickersModel selectedSeccionModel )
+            if (DepartamentosPicker.SelectedItem is PickersModel selectedDepartamentoModel)
             {
-                var selectedSeccion = selectedSeccionModel.DepartamentoNombre;
-                departamento = selectedSeccion;
+                departamento = selectedDepartamentoModel.DepartamentoNombre;
                 
                 await MainThread.InvokeOnMainThreadAsync(async () =>
                 {
@@ -354,8 +352,7 @@ public partial class VerifyPage : ContentPage
         {
             if (SeccionesPicker.SelectedItem is PickersModel selectedSeccionModel)
             {
-                var selectedSeccion = selectedSeccionModel.SeccionNombre;
-                seccion = selectedSeccion;
+                seccion = selectedSeccionModel.SeccionNombre;
                 // COMENZAR is enabled only once all three pickers have a value, and a new
                 // dirección or departamento disables it again, so the search string never carries
                 // a missing or earlier field from this path.
