@@ -93,7 +93,7 @@ namespace LectorQRCyvotor
             await MainThread.InvokeOnMainThreadAsync(async () => //Activamos el modo escanear
             {
                 await barcodeReader.StartCameraAsync(); //Iniciamos la cámara
-                await Task.Delay(800); //Dejamos que la cámara se estabilice antes de escanear
+                await Task.Delay(Constants.MyDelay); //Dejamos que la cámara se estabilice antes de escanear
                 scanButtonFrame.IsVisible = false;
                 barcodeFrame.IsVisible = true; //Mostramos el visor de la cámara y la hacemos activa
                 barcodeReader.BarCodeDetectionEnabled = true; //Activamos el reconocimiento de códigos QR

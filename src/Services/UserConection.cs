@@ -71,7 +71,7 @@ namespace LectorQRCyvotor.Services
 
                                 await SecureStorage.SetAsync("UserNameToSee", userNameToSee);
 
-                                await Task.Delay(800);
+                                await Task.Delay(Constants.MyDelay);
                                 result = true;
                             }
 

@@ -89,7 +89,7 @@ namespace LectorQRCyvotor.ViewModels
                         Console.WriteLine($"Error al obtener Datos.{ex.Message} Intento {intentoActual + 1}/{maxIntentos}");
                     }
 
-                    await Task.Delay(800); // Esperar antes de intentar nuevamente
+                    await Task.Delay(Constants.MyDelay); // Esperar antes de intentar nuevamente
                     intentoActual++;
                 }
             });

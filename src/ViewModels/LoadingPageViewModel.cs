@@ -44,7 +44,7 @@ namespace LectorQRCyvotor.ViewModels
             {
                 LoadingText = messageDos;          
             });
-            await Task.Delay(800);
+            await Task.Delay(Constants.MyDelay);
             // A missing key gives an empty result, which sends the user to server setup without
             // trying a connection.
             var serverConnectionString = await SecureStorage.Default.GetAsync("ServerDataString");
@@ -59,7 +59,7 @@ namespace LectorQRCyvotor.ViewModels
                 await MainThread.InvokeOnMainThreadAsync( async () =>
                 {
                     LoadingText = messageTres;
-                    await Task.Delay(800);
+                    await Task.Delay(Constants.MyDelay);
                     await IrAVistaDeConexionUsuarioAsync();
                 });
                 
@@ -69,7 +69,7 @@ namespace LectorQRCyvotor.ViewModels
                 await MainThread.InvokeOnMainThreadAsync( async () =>
                 {
                     LoadingText = messageTres;
-                    await Task.Delay(800);
+                    await Task.Delay(Constants.MyDelay);
                     await IrAVistaDeConexionAlServidorAsync();
                 });
                              
@@ -79,7 +79,7 @@ namespace LectorQRCyvotor.ViewModels
 
         private async Task IrAVistaDeConexionAlServidorAsync()
         {
-            await Task.Delay(800);
+            await Task.Delay(Constants.MyDelay);
             // Replacing MainPage drops the loading page entirely; this runs inside a main-thread
             // call.
             Application.Current.MainPage = new Views.ServerPage();

@@ -66,7 +66,7 @@ public partial class DependencyPage : ContentPage
             await barcodeReader.StartCameraAsync();
             // The 800 ms wait gives the preview time to start before the camera frame is shown in
             // place of the header.
-            await Task.Delay(800);
+            await Task.Delay(Constants.MyDelay);
             logoCliente.IsVisible = false;
             titleFrame.IsVisible = false;
             locationFrame.IsVisible = false;
@@ -126,7 +126,7 @@ public partial class DependencyPage : ContentPage
             // rest are ignored.
             var codigoEscaneado = args.Result.FirstOrDefault()?.Text;
 
-            await Task.Delay(800);
+            await Task.Delay(Constants.MyDelay);
 
             viewModel.LectorResult = codigoEscaneado;
 

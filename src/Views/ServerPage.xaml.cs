@@ -49,7 +49,7 @@ public partial class ServerPage : ContentPage
     {
         // Short pause before the main page is replaced so the loading indicator stays visible
         // briefly.
-        await Task.Delay(800);
+        await Task.Delay(Constants.MyDelay);
         Application.Current.MainPage = new LoginPage();
         // Runs after this page has stopped being the main page, so it only resets state for a
         // later reuse of this instance.

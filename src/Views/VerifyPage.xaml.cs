@@ -136,7 +136,7 @@ public partial class VerifyPage : ContentPage
             await barcodeReader.StartCameraAsync();
             // The pause lets the camera start before the frame is shown and detection is switched
             // on.
-            await Task.Delay(800); // Adjust the delay duration as needed
+            await Task.Delay(Constants.MyDelay); // Adjust the delay duration as needed
             // Preparacion para escanear el codigo
             scanButtonFrame.IsVisible = false;
             barcodeReader.BarCodeDetectionFrameRate = 100;
