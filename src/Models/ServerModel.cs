@@ -3,7 +3,7 @@ using CommunityToolkit.Mvvm.Input;
 using System.ComponentModel;
 
 namespace LectorQRCyvotor.Models;
-public partial class ServerModel : ObservableObject, INotifyPropertyChanged
+public partial class ServerModel : ObservableObject
 {
     /// <summary>
     /// The leading underscore is dropped, so _serverIP yields ServerIP; only ClientName is declared

@@ -35,7 +35,7 @@ namespace LectorQRCyvotor.Services
                         var baseViewModel = new BaseViewModel();
 
                         // Asignar el área en BaseViewModel
-                        baseViewModel.Area = (area);
+                        baseViewModel.Area = area;
 
                         await SecureStorage.Default.SetAsync("Area", area);
                     }

@@ -11,7 +11,7 @@ namespace LectorQRCyvotor.ViewModels
 {
 	public partial class AssetPageViewModel : BaseViewModel
 	{
-		// Existing properties for the Bien
+		// Properties for the Bien
 		public string Filename { get; private set; }
 		public string Descripcion { get; private set; }
 		public string Marca { get; private set; }
@@ -27,7 +27,7 @@ namespace LectorQRCyvotor.ViewModels
 		public string ValorLibroFormatted { get; private set; }
 		public string Estado { get; private set; }
 
-		// New boolean property for enabling/disabling the button
+		// Boolean property for enabling/disabling the button
 		[ObservableProperty]
 		private bool isButtonEnabled;
 

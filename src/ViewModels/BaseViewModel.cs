@@ -69,10 +69,8 @@ namespace LectorQRCyvotor.ViewModels
                 // A missing key falls back to "Municipal". AreaRaw keeps the stored casing, while
                 // Area is upper-cased; for example, "Centro" gives "AREA CENTRO\n".
                 AreaRaw ??= "Municipal";
-                                
-                var areaParcial = AreaRaw.ToUpper();
 
-                Area = "AREA " + areaParcial + "\n";
+                Area = "AREA " + AreaRaw.ToUpper() + "\n";
 
             });
             
@@ -99,8 +97,7 @@ namespace LectorQRCyvotor.ViewModels
             await MainThread.InvokeOnMainThreadAsync(async () =>
             {
                 var title = await SecureStorage.Default.GetAsync("ClientTitle");                
-                var titlePretty = "I. " + (title ?? "Municipalidad");
-                this.NombreCliente = titlePretty;
+                this.NombreCliente = "I. " + (title ?? "Municipalidad");
             });
         }
         public async Task CargarNombreUsuarioAsync()
@@ -109,8 +106,7 @@ namespace LectorQRCyvotor.ViewModels
             {                
                 var usuarioName = await SecureStorage.Default.GetAsync("UserNameToSee");                
                 // Without a stored name this gives "\n- Usuario -\n".
-                var usuarioNameWithFormat = "\n- " + (usuarioName ?? "Usuario") + " -\n";
-                this.NombreUsuario = usuarioNameWithFormat;
+                this.NombreUsuario = "\n- " + (usuarioName ?? "Usuario") + " -\n";
             });
 
         }

@@ -111,10 +111,9 @@ namespace LectorQRCyvotor.ViewModels
             // The count type is fixed at 1 for every count saved from this page.
             tipo_Toma_Inventario = 1;
             terminal = DeviceInfo.Name;
-            string num = bienes[0].NumTomaInventario;
             // NumTomaInventario must be a decimal integer string; anything else makes int.Parse
             // throw while the constructor is running.
-            num_Toma_Inventario = int.Parse(num);
+            num_Toma_Inventario = int.Parse(bienes[0].NumTomaInventario);
             fecha_Inventario = DateTime.Now;
         }
 
@@ -140,17 +139,12 @@ namespace LectorQRCyvotor.ViewModels
        {
            area = await SecureStorage.Default.GetAsync("Area");
        });
-            int ObservacionSize = 0;
-            if (Observacion != null)
-            {
-                ObservacionSize = Observacion.Length;
-            }
             // The comment must have at least 10 characters. A shorter or null comment skips the
             // database entirely and only shows the notice below.
-            if (!string.IsNullOrEmpty(Observacion) && ObservacionSize >= 10)
+            if (!string.IsNullOrEmpty(Observacion) && Observacion.Length >= 10)
             {
                 string connectionString = await SecureStorage.Default.GetAsync("ServerDataString");
-                using (SqlConnection connection = new(connectionString: connectionString))
+                using (SqlConnection connection = new(connectionString))
                 {
                     connection.Open();
 
@@ -159,8 +153,7 @@ namespace LectorQRCyvotor.ViewModels
                     object result = maxNumCommand.ExecuteScalar();
                     // An empty table gives DBNull, so numbering starts at 1. The number read on
                     // load is replaced by this one, e.g. an existing maximum of 41 gives 42.
-                    int maxNum = (result == DBNull.Value ? 0 : Convert.ToInt32(result)) + 1;
-                    num_Toma_Inventario = maxNum;/// Num Toma Inventario
+                    num_Toma_Inventario = (result == DBNull.Value ? 0 : Convert.ToInt32(result)) + 1;
                     // The MAX query runs outside this transaction, so two devices saving at the
                     // same moment can read the same maximum.
                     using (SqlTransaction transaction = connection.BeginTransaction())
@@ -174,7 +167,7 @@ namespace LectorQRCyvotor.ViewModels
                             string insertTraEncTomaInv = "INSERT INTO Enc_Toma_Inventario_TRA (Ano, Area, Num_Toma_Inventario, Fecha_Inventario, Org_Direccion, Org_Departamento, Org_Seccion, Observacion, Tipo_Toma_Inventario, Terminal, Fecha, Usuario, Transaccion) VALUES (@Ano, @Area, @NumTomaInventario, @FechaInventario, @OrgDireccion, @OrgDepartamento, @OrgSeccion, @Observacion, @TipoTomaInventario, @Terminal, @Fecha, @Usuario, @Transaccion)";
                             string insertDetTomaInv = "INSERT INTO Det_Toma_Inventario (Ano, Area, Num_Toma_Inventario, Cod_Bien, Num_Bien, Pertenencia, Control_existencia, Terminal, Fecha, Usuario, Transaccion) VALUES (@Ano, @Area, @NumTomaInventario, @Cod_Bien, @Num_Bien, @Pertenencia, @Control_existencia, @Terminal, @Fecha, @Usuario, @Transaccion)";
                             string insertTraDetTomaInv = "INSERT INTO Det_Toma_Inventario_TRA (Ano, Area, Num_Toma_Inventario, Cod_Bien, Num_Bien, Pertenencia, Control_existencia, Terminal, Fecha, Usuario, Transaccion) VALUES (@Ano, @Area, @NumTomaInventario, @Cod_Bien, @Num_Bien, @Pertenencia, @Control_existencia, @Terminal, @Fecha, @Usuario, @Transaccion)";
-                            using (SqlCommand command = new(cmdText: insertEncTomaInv, connection, transaction: transaction))
+                            using (SqlCommand command = new(insertEncTomaInv, connection, transaction))
                             {
                                 command.Parameters.AddWithValue("@Ano", ano);
                                 command.Parameters.AddWithValue("@Area", area);
@@ -191,7 +184,7 @@ namespace LectorQRCyvotor.ViewModels
                                 command.Parameters.AddWithValue("@Transaccion", transaccion);
                                 command.ExecuteNonQuery();
 
-                                using (SqlCommand commandTRA = new(cmdText: insertTraEncTomaInv, connection, transaction: transaction))
+                                using (SqlCommand commandTRA = new(insertTraEncTomaInv, connection, transaction))
                                 {
                                     commandTRA.Parameters.AddWithValue("@Ano", ano);
                                     commandTRA.Parameters.AddWithValue("@Area", area);
@@ -213,7 +206,7 @@ namespace LectorQRCyvotor.ViewModels
                                     if (Bienes != null && Bienes.Count > 0)
                                         foreach (var bien in Bienes)
                                         {
-                                            using (SqlCommand commandDet = new(cmdText: insertDetTomaInv, connection, transaction: transaction))
+                                            using (SqlCommand commandDet = new(insertDetTomaInv, connection, transaction))
                                             {
                                                 commandDet.Parameters.AddWithValue("@Ano", ano);
                                                 commandDet.Parameters.AddWithValue("@Area", area);
@@ -232,7 +225,7 @@ namespace LectorQRCyvotor.ViewModels
                                     if (Bienes != null && Bienes.Count > 0)
                                         foreach (var bien in Bienes)
                                         {
-                                            using (SqlCommand commandTRADet = new(cmdText: insertTraDetTomaInv, connection, transaction: transaction))
+                                            using (SqlCommand commandTRADet = new(insertTraDetTomaInv, connection, transaction))
                                             {
                                                 commandTRADet.Parameters.AddWithValue("@Ano", ano);
                                                 commandTRADet.Parameters.AddWithValue("@Area", area);
@@ -254,7 +247,7 @@ namespace LectorQRCyvotor.ViewModels
                                     if (BienesMal != null && BienesMal.Count > 0)
                                         foreach (var bien in BienesMal)
                                         {
-                                            using (SqlCommand commandDet = new(cmdText: insertDetTomaInv, connection, transaction: transaction))
+                                            using (SqlCommand commandDet = new(insertDetTomaInv, connection, transaction))
                                             {
                                                 // CodigoFormatted needs at least four dash-separated
                                                 // parts. The first three rebuild Cod_Bien and the
@@ -282,7 +275,7 @@ namespace LectorQRCyvotor.ViewModels
                                     if (BienesMal != null && BienesMal.Count > 0)
                                         foreach (var bien in BienesMal)
                                         {
-                                            using (SqlCommand commandTRADet = new(cmdText: insertTraDetTomaInv, connection, transaction: transaction))
+                                            using (SqlCommand commandTRADet = new(insertTraDetTomaInv, connection, transaction))
                                             {
                                                 string[] parts = bien.CodigoFormatted.Split('-');
                                                 string codBien = $"{parts[0]}-{parts[1]}-{parts[2]}";

@@ -24,7 +24,7 @@ namespace LectorQRCyvotor.ViewModels
             {
                 // Modificar la cadena de conexión: cada valor va escapado y la conexión cifrada,
                 // con el certificado del servidor verificado
-                string modifiedConnectionString = new SqlConnectionStringBuilder
+                _serverDataString = new SqlConnectionStringBuilder
                 {
                     DataSource = ServerModel.ServerIP,
                     InitialCatalog = $"Sist_Inventario_{ServerModel.ClientName}.NET",
@@ -33,9 +33,6 @@ namespace LectorQRCyvotor.ViewModels
                     Encrypt = true,
                     TrustServerCertificate = false
                 }.ConnectionString;
-
-
-                _serverDataString = modifiedConnectionString;
             });
             
             if (await serverConection.ServerConectionAsync(_serverDataString))

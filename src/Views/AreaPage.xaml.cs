@@ -40,7 +40,7 @@ namespace LectorQRCyvotor.Views
             MainThread.InvokeOnMainThreadAsync(async () =>
             {
                 var result = await DisplayAlert("Atención", "¿Quieres salir de la aplicación?", "Sí", "No");
-                if (result == true)
+                if (result)
                 {
                     LogoutPage logoutPage = new(new LogoutPageViewModel(LogoutPageViewModel.ActionToPerform.Logout));
                     await Navigation.PushModalAsync(logoutPage);
@@ -64,7 +64,7 @@ namespace LectorQRCyvotor.Views
                     AreasPicker.IsVisible = false;
                     AreasFrame.IsVisible = false;
                     var area = areaItem.AreaNombre;
-                    ((AreaPageViewModel)BindingContext).Area = area;
+                    viewModel.Area = area;
 
                     try
                     {

@@ -9,10 +9,9 @@ public partial class LogoutPage : ContentPage
     public LogoutPage(LogoutPageViewModel viewModel)
     {
         InitializeComponent();
-        BindingContext = new LogoutPageViewModel();
         this.viewModel = viewModel;
-        // The injected instance replaces the one set earlier, so OnAppearing reads the same action
-        // that bindings see.
+        // The injected instance is the binding context, so OnAppearing reads the same action that
+        // bindings see.
         BindingContext = viewModel;
     }
     /// <summary>

@@ -6,8 +6,8 @@ namespace LectorQRCyvotor.Views;
 public partial class ServerPage : ContentPage
 {
     /// <summary>
-    /// This instance, not the one declared in XAML, is what the code-behind reads and writes; line
-    /// 19 replaces the XAML BindingContext so the loading indicator follows it.
+    /// This instance, not the one declared in XAML, is what the code-behind reads and writes; the
+    /// constructor replaces the XAML BindingContext so the loading indicator follows it.
     /// </summary>
     private readonly ServerPageViewModel viewModel =
         new ServerPageViewModel();

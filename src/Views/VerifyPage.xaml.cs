@@ -94,19 +94,7 @@ public partial class VerifyPage : ContentPage
             if (answer)
             {
                 // Si el usuario hace clic en "Sí", abre la página de cierre de sesión
-
-                
-
-                    LogoutPageViewModel viewModel = new LogoutPageViewModel(LogoutPageViewModel.ActionToPerform.Logout);
-
-                    LogoutPage page = new LogoutPage(viewModel);
-
-                    await Shell.Current.Navigation.PushModalAsync(page);
-
-                
-
-
-
+                await Shell.Current.Navigation.PushModalAsync(new LogoutPage(new LogoutPageViewModel(LogoutPageViewModel.ActionToPerform.Logout)));
             }
         });
 
