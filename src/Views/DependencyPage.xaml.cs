@@ -152,25 +152,22 @@ public partial class DependencyPage : ContentPage
 
                     if (bienEscaneado != null)
                     {
-                        if (viewModel.Bienes.Any(bm => bm.CodigoFormatted == codigoEscaneado))
+                        // A label already ticked only shows the "already scanned" message;
+                        // IsScanned is never set back to false here.
+                        if (!bienEscaneado.IsScanned)
                         {
-                            // A label already ticked only shows the "already scanned" message;
-                            // IsScanned is never set back to false here.
-                            if (!viewModel.Bienes.First(bm => bm.CodigoFormatted == codigoEscaneado).IsScanned)
+                            bienEscaneado.IsScanned = true;
+                            await Task.Delay(2000);
+                            viewModel.LectorResult = "";
+                        }
+                        else
+                        {
+                            await MainThread.InvokeOnMainThreadAsync(async () =>
                             {
-                                bienEscaneado.IsScanned = true;
+                                viewModel.LectorResult = "Esa etiqueta ya fue \nescaneada";
                                 await Task.Delay(2000);
                                 viewModel.LectorResult = "";
-                            }
-                            else
-                            {
-                                await MainThread.InvokeOnMainThreadAsync(async () =>
-                                {
-                                    viewModel.LectorResult = "Esa etiqueta ya fue \nescaneada";
-                                    await Task.Delay(2000);
-                                    viewModel.LectorResult = "";
-                                });
-                            }
+                            });
                         }
                     }
                     else if (!viewModel.BienesMal.Any(bm => bm.CodigoFormatted == codigoEscaneado))
